@@ -1,6 +1,8 @@
 using System;
 using System.IO;
-using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -45,5 +47,46 @@ namespace Jalnedex.Desktop.Tests
             }
             return null;
         }
+    }
+
+    // 测试里的本机服务器：api/health 回答 Health（状态码 HealthStatus），其他地址回答 Page。
+    internal sealed class TestServer : IDisposable
+    {
+        internal const string WorkbenchHealth = "{\"app\":\"building-workbench\",\"private_access\":true,\"status\":\"ok\"}";
+        private readonly HttpListener listener = new HttpListener();
+        internal readonly string Url;
+        internal string Health = WorkbenchHealth;
+        internal int HealthStatus = 200;
+        private readonly string page;
+
+        internal TestServer(string page, int port = 0)
+        {
+            if (port == 0)
+            {
+                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
+            Url = "http://127.0.0.1:" + port + "/";
+            this.page = page;
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            listener.BeginGetContext(Answer, null);
+        }
+
+        private void Answer(IAsyncResult result)
+        {
+            HttpListenerContext context;
+            try { context = listener.EndGetContext(result); listener.BeginGetContext(Answer, null); }
+            catch (Exception) { return; }
+            bool health = context.Request.Url.AbsolutePath == "/api/health";
+            context.Response.StatusCode = health ? HealthStatus : 200;
+            byte[] body = Encoding.UTF8.GetBytes(health ? Health : page);
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
+        }
+
+        public void Dispose() { listener.Close(); }
     }
 }
