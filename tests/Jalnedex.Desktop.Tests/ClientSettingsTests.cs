@@ -56,7 +56,7 @@ namespace Jalnedex.Desktop.Tests
         {
             string profile = TestSupport.NewProfile(null);
             bool saved = false;
-            TestSupport.RunSta(delegate
+            TestSupport.OnUiThread(delegate
             {
                 Timer typist = new Timer { Interval = 100 };
                 typist.Tick += delegate
@@ -71,7 +71,7 @@ namespace Jalnedex.Desktop.Tests
                 };
                 typist.Start();
                 saved = ClientSettings.Configure(null);
-            });
+            }).GetAwaiter().GetResult();
             Assert.True(saved);
             Assert.Contains("ServerUrl=http://127.0.0.1:5080/", File.ReadAllText(Path.Combine(profile, "client.ini")));
         }

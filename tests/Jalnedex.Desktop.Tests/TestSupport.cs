@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -27,14 +29,26 @@ namespace Jalnedex.Desktop.Tests
             return profile;
         }
 
-        internal static void RunSta(ThreadStart body)
+        // Mono 的 WindowsFormsSynchronizationContext 把回调都送到第一个界面线程：所有界面测试共用一个 STA 线程。
+        private static readonly BlockingCollection<Action> uiWork = new BlockingCollection<Action>();
+
+        static TestSupport()
         {
-            Exception failure = null;
-            Thread thread = new Thread(delegate () { try { body(); } catch (Exception error) { failure = error; } });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            if (failure != null) throw new Exception("STA thread failed.", failure);
+            Thread ui = new Thread(delegate () { foreach (Action work in uiWork.GetConsumingEnumerable()) work(); });
+            ui.IsBackground = true;
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
+
+        internal static Task OnUiThread(Action body)
+        {
+            TaskCompletionSource<bool> done = new TaskCompletionSource<bool>();
+            uiWork.Add(delegate
+            {
+                try { body(); done.SetResult(true); }
+                catch (Exception error) { done.SetException(error); }
+            });
+            return done.Task;
         }
 
         internal static T Find<T>(Control root, string text) where T : Control
