@@ -108,7 +108,7 @@ namespace Jalnedex.Desktop
             using (Form dialog = new Form())
             using (Icon icon = Program.LoadAppIcon())
             {
-                dialog.Text = "daldavia - 服务器设置";
+                dialog.Text = Program.AppName + " - 服务器设置";
                 dialog.Icon = icon;
                 dialog.Font = new Font("Microsoft YaHei UI", 10F);
                 dialog.AutoScaleDimensions = new SizeF(96F, 96F);
@@ -147,12 +147,12 @@ namespace Jalnedex.Desktop
                     string normalized;
                     if (!TryNormalizeUrl(address.Text, out normalized))
                     {
-                        MessageBox.Show(dialog, "请输入有效的 http:// 或 https:// 服务器地址，且不要包含账号密码、查询参数或 # 片段。", "daldavia", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        MessageBox.Show(dialog, "请输入有效的 http:// 或 https:// 服务器地址，且不要包含账号密码、查询参数或 # 片段。", Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         address.Focus();
                         return;
                     }
                     try { Save(normalized); dialog.DialogResult = DialogResult.OK; dialog.Close(); }
-                    catch (Exception ex) { MessageBox.Show(dialog, "无法保存服务器设置：" + ex.Message, "daldavia", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+                    catch (Exception ex) { MessageBox.Show(dialog, "无法保存服务器设置：" + ex.Message, Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error); }
                 };
 
                 dialog.Controls.AddRange(new Control[] { help, label, address, note, ok, cancel });

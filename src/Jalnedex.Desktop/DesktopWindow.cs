@@ -25,7 +25,7 @@ namespace Jalnedex.Desktop {
         internal DesktopWindow(EventWaitHandle activateEvent, EventWaitHandle reloadEvent) {
             activate = activateEvent;
             reload = reloadEvent;
-            Text = "daldavia";
+            Text = Program.AppName;
             Icon = Program.LoadAppIcon();
             ShowInTaskbar = true;
             StartPosition = FormStartPosition.CenterScreen;
@@ -120,7 +120,7 @@ namespace Jalnedex.Desktop {
                         if (args.IsSuccess) {
                             startup.Visible = false;
                             initializedWeb.BringToFront();
-                            Text = "daldavia";
+                            Text = Program.AppName;
                             Program.Log("Page loaded. " + core.Source);
                         }
                         else {
@@ -153,7 +153,7 @@ namespace Jalnedex.Desktop {
                     web.Dispose();
                     web = null;
                 }
-                string detail = error is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException ?
+                string detail = error is WebView2RuntimeNotFoundException ?
                     "本机缺少 Microsoft Edge WebView2 Runtime。请安装微软 WebView2 运行时后重试。" : error.Message;
                 ShowFailure(detail);
             }
@@ -187,7 +187,7 @@ namespace Jalnedex.Desktop {
                 Form popup = null;
                 try {
                     popup = new Form {
-                        Text = "daldavia",
+                        Text = Program.AppName,
                         Icon = Icon,
                         AutoScaleDimensions = new SizeF(96F, 96F),
                         AutoScaleMode = AutoScaleMode.Dpi,
@@ -203,8 +203,7 @@ namespace Jalnedex.Desktop {
                     if (popup.IsDisposed) return;
                     CoreWebView2 core = child.CoreWebView2;
                     ConfigureBrowser(core);
-                    Form openedPopup = popup;
-                    core.WindowCloseRequested += delegate { openedPopup.Close(); };
+                    core.WindowCloseRequested += delegate { popup.Close(); };
                     args.NewWindow = core;
                     Program.Log("Opened embedded child window.");
                 }
@@ -212,7 +211,7 @@ namespace Jalnedex.Desktop {
                     if (popup != null && !popup.IsDisposed) popup.Dispose();
                     if (lifetime.IsCancellationRequested || IsDisposed) return;
                     Program.Log("Child window: " + error);
-                    MessageBox.Show(this, "无法打开子窗口：" + error.Message, "daldavia",
+                    MessageBox.Show(this, "无法打开子窗口：" + error.Message, Program.AppName,
                         MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 finally { deferral.Complete(); }
